@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+
+namespace CSharpServer {
+    public class Logger
+    {
+
+        public enum Priority
+        {
+            OFF = 200,
+            DEBUG = 100,
+            INFO = 75,
+            WARN = 50,
+            ERROR = 25,
+            FATAL = 0,
+            TURNOFF = -1
+
+        }
+
+       static string logDirectory;
+       static string smtpMessageFile = "smtpMessage.log";
+
+        static DateTime lastCheckedTime;
+        static List<int> IndexList = new List<int>();
+
+        public Logger(string filePath)
+        {  
+            logDirectory = filePath;
+
+            if (!File.Exists(logDirectory))
+            {
+                File.Create(logDirectory).Close();
+            }
+
+            IndexList = getIndexList();
+            renameLogFileIftooBig();
+        }
+
+        private static void renameLogFileIftooBig()
+        {
+            lastCheckedTime = DateTime.Now;
+                   
+            removeTheEarliestLogFileIfGreaterThan100MB(90);//smtp log file
+
+            long Size = getFileZise(logDirectory);
+
+            long sizeInMB = (Size / 1024) / 1024;         
+
+            if (sizeInMB >= 10)
+            {
+                int newIndex = getMaxIndex() + 1;               
+                IndexList.Add(newIndex);
+
+                string newFilePath = smtpMessageFile.Split('.')[0] + "_" + newIndex.ToString() + ".log";
+                File.Create(newFilePath).Close();
+                File.Copy(logDirectory, newFilePath, true);
+
+                File.Delete(logDirectory);
+                File.Create(logDirectory).Close();             
+            }    
+        }
+
+        private static long getFileZise(string directory)
+        {
+            long size = 0;
+
+            FileStream fileStream = File.Open(directory, FileMode.Append);
+            size = fileStream.Length;
+            fileStream.Close();
+
+            return size;
+        }
+
+
+        public void Append(string message, Priority level,Priority logPriorityLevel)
+        {
+            int minutes = (DateTime.Now.Minute - lastCheckedTime.Minute);
+            if (minutes < 0)
+            {
+                minutes = minutes + 60;
+            }
+            if (minutes >= 10)
+            {
+                renameLogFileIftooBig();
+            }           
+
+            int i = (int)logPriorityLevel;
+            if (i >= (int)level)
+            {
+                StreamWriter writer = null;
+                try
+                {
+                    writer = File.AppendText(logDirectory);
+                    try
+                    {
+                        writer.WriteLine("Exported email on : {0} : ", DateTime.Now.ToString());
+                        writer.WriteLine(message);
+                        writer.WriteLine("-------------------------------");                       
+                        writer.Flush();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                finally
+                {
+                    if (writer != null)
+                        writer.Close();                   
+                } 
+            }            
+        }
+
+        private static void removeTheEarliestLogFileIfGreaterThan100MB(long MaxSizeInMB)
+        {
+            long totalSize = 0;
+            List<string> logFiles = getAllOCRLogFiles();
+
+            foreach (string fpath in logFiles)
+            {
+                totalSize += getFileZise(fpath);
+            }
+
+            if (((totalSize / 1024) / 1024) >= MaxSizeInMB)
+            {               
+                int minIndex = getMinIndex();
+                string filePath = smtpMessageFile.Split('.')[0] + "_" + minIndex.ToString() + ".log";
+                IndexList.Remove(minIndex);
+
+                File.Delete(filePath);
+            }          
+        }
+
+        private static int getMinIndex()
+        {
+            int min = 1000;
+            foreach (int i in IndexList)
+            {
+                min = Math.Min(min, i);
+            }
+
+            return min;
+        }
+
+        private static int getMaxIndex()
+        {
+            int max = 0;
+            foreach (int i in IndexList)
+            {
+                max = Math.Max(max, i);
+            }
+            return max;
+        }
+
+        private static List<int> getIndexList()
+        {
+            List<int> indexList = new List<int>();
+            List<string> logFiles = getAllOCRLogFiles();
+
+            foreach (string fileName in logFiles)
+            {
+                if (!fileName.Equals(smtpMessageFile))
+                {
+                    int indx = Convert.ToInt32(fileName.Split('.')[0].Split('_')[1]);                    
+                    indexList.Add(indx);
+                }
+            }
+            return indexList;
+        }
+
+        private static List<string> getAllOCRLogFiles()
+        {
+            List<string> logFilesNames = new List<string>();
+            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+
+            string[] filePaths = Directory.GetFiles(baseDirectory);
+
+            foreach (string fullName in filePaths)
+            {
+                string[] names = fullName.Split('\\');
+
+                string f = names[names.Length - 1];
+
+                if (f.EndsWith(".log") && f.StartsWith(smtpMessageFile.Split('.')[0]))
+                {
+                    logFilesNames.Add(f);
+                }
+                
+            }
+            return logFilesNames;
+        }
+
+    }
+}
