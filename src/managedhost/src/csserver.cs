@@ -350,6 +350,18 @@ namespace CSharpServer
         public void setEmailPriority(int priority)
         {
             mailMsgPriority = priority;
+            switch (this.mailMsgPriority)
+            {
+                case 0:
+                    base.Priority = MailPriority.Normal;
+                    break;
+                case 1:
+                    base.Priority = MailPriority.Low;
+                    break;
+                case 2:
+                    base.Priority = MailPriority.High;
+                    break;
+            }
         }
 
         public void setTimeOut(int to)
@@ -419,19 +431,6 @@ namespace CSharpServer
 
             try
             {
-                switch (this.mailMsgPriority)
-                {
-                    case 0:
-                        base.Priority = MailPriority.Normal;
-                        break;
-                    case 1:
-                        base.Priority = MailPriority.Low;
-                        break;
-                    case 2:
-                        base.Priority = MailPriority.High;
-                        break;
-                }
-
                 SmtpClient smtpClient = new SmtpClient();
 
                 smtpClient.Host = host;
