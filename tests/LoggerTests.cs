@@ -24,8 +24,12 @@ namespace CSharpServer.Tests
         [Fact]
         public void FileOfTenMegabytesIsMovedAsideAndStartedAfresh()
         {
+            // The current folder is not the program's, as for a service.
+            string programFolder = Directory.GetCurrentDirectory();
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            Directory.SetCurrentDirectory(folder);
             string file = Path.GetTempFileName();
-            string moved = Path.Combine(Directory.GetCurrentDirectory(), "smtpMessage_1.log");
+            string moved = Path.Combine(folder, "smtpMessage_1.log");
             File.WriteAllText(file, new string('x', 10 * 1024 * 1024));
 
             Logger logger = new Logger(file);
@@ -35,7 +39,14 @@ namespace CSharpServer.Tests
             string text = File.ReadAllText(file);
             Assert.StartsWith("Exported email on", text);
             Assert.Contains("fresh message", text);
-            File.Delete(moved);
+
+            File.WriteAllText(file, new string('y', 10 * 1024 * 1024));
+            new Logger(file);
+
+            Assert.Equal(10 * 1024 * 1024, new FileInfo(Path.Combine(folder, "smtpMessage_2.log")).Length);
+            Assert.StartsWith("x", File.ReadAllText(moved));
+            Directory.SetCurrentDirectory(programFolder);
+            Directory.Delete(folder, true);
             File.Delete(file);
         }
     }

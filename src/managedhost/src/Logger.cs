@@ -175,13 +175,13 @@ namespace CSharpServer {
         private static List<string> getAllOCRLogFiles()
         {
             List<string> logFilesNames = new List<string>();
-            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            string baseDirectory = Directory.GetCurrentDirectory();
 
             string[] filePaths = Directory.GetFiles(baseDirectory);
 
             foreach (string fullName in filePaths)
             {
-                string[] names = fullName.Split('\\');
+                string[] names = fullName.Split(Path.DirectorySeparatorChar);
 
                 string f = names[names.Length - 1];
 
