@@ -154,15 +154,16 @@ namespace CSharpServer.Tests
             Assert.Equal(-1, mail.AttachFileToEmail(badAttachment, Path.Combine(Path.GetTempPath(), "no-such-file.bin")));
             Assert.StartsWith("Error - AttachFile property:", mail.GetDetailedSendError(badAttachment));
 
-            mail.SendEmail(badRecipient, 10000);
-            mail.SendEmail(badAttachment, 10000);
+            Assert.Equal(-1, mail.SendEmail(badRecipient, 10000));
+            Assert.Equal(-1, mail.SendEmail(badAttachment, 10000));
+            Assert.EndsWith("The email does not have all required information", mail.GetDetailedSendError(badRecipient));
             Assert.Equal(1, mail.GetEmailStatus(badRecipient));
             Assert.Equal(1, mail.GetEmailStatus(badAttachment));
             Assert.Equal(0, server.ReceivedEmailCount);
         }
 
         [Fact]
-        public void SendToAClosedPortFails()
+        public void SendToAClosedPortFailsAndCanBeSentAgain()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -175,6 +176,11 @@ namespace CSharpServer.Tests
 
             Assert.Equal(0, waitWhileSending(handle));
             Assert.StartsWith("Mail send error", mail.GetDetailedSendError(handle));
+
+            using SimpleSmtpServer server = SimpleSmtpServer.Start(port);
+            Assert.Equal(1, mail.SendEmail(handle, 10000));
+            Assert.Equal(3, waitWhileSending(handle));
+            Assert.Equal(1, server.ReceivedEmailCount);
         }
 
         [Fact]

@@ -423,10 +423,11 @@ namespace CSharpServer
         public void sendEmail()
         {
             string exStr = string.Empty;
-            if (!IsValidateMail())
+            if (emailStatus == 1 && !IsValidateMail())
             {
                 exStr = "The email does not have all required information";
-                return;
+                logMessages += Environment.NewLine + exStr;
+                throw new InvalidOperationException(exStr);
             }
 
             try
