@@ -175,9 +175,9 @@ namespace CSharpServer {
         private static List<string> getAllOCRLogFiles()
         {
             List<string> logFilesNames = new List<string>();
-            string baseDirectory = Directory.GetCurrentDirectory();
+            string currentDirectory = Directory.GetCurrentDirectory();
 
-            string[] filePaths = Directory.GetFiles(baseDirectory);
+            string[] filePaths = Directory.GetFiles(currentDirectory);
 
             foreach (string fullName in filePaths)
             {
