@@ -19,7 +19,7 @@ namespace CSharpServer {
 
         }
 
-       static string logDirectory;
+       static string logFilePath;
        static string smtpMessageFile = "smtpMessage.log";
 
         static DateTime lastCheckedTime;
@@ -27,11 +27,11 @@ namespace CSharpServer {
 
         public Logger(string filePath)
         {  
-            logDirectory = filePath;
+            logFilePath = filePath;
 
-            if (!File.Exists(logDirectory))
+            if (!File.Exists(logFilePath))
             {
-                File.Create(logDirectory).Close();
+                File.Create(logFilePath).Close();
             }
 
             IndexList = getIndexList();
@@ -42,9 +42,9 @@ namespace CSharpServer {
         {
             lastCheckedTime = DateTime.Now;
                    
-            removeTheEarliestLogFileIfGreaterThan100MB(90);//smtp log file
+            removeTheEarliestLogFileIfTotalReaches(90);//smtp log file
 
-            long Size = getFileZise(logDirectory);
+            long Size = getFileZise(logFilePath);
 
             long sizeInMB = (Size / 1024) / 1024;         
 
@@ -55,10 +55,10 @@ namespace CSharpServer {
 
                 string newFilePath = smtpMessageFile.Split('.')[0] + "_" + newIndex.ToString() + ".log";
                 File.Create(newFilePath).Close();
-                File.Copy(logDirectory, newFilePath, true);
+                File.Copy(logFilePath, newFilePath, true);
 
-                File.Delete(logDirectory);
-                File.Create(logDirectory).Close();             
+                File.Delete(logFilePath);
+                File.Create(logFilePath).Close();             
             }    
         }
 
@@ -92,7 +92,7 @@ namespace CSharpServer {
                 StreamWriter writer = null;
                 try
                 {
-                    writer = File.AppendText(logDirectory);
+                    writer = File.AppendText(logFilePath);
                     try
                     {
                         writer.WriteLine("Exported email on : {0} : ", DateTime.Now.ToString());
@@ -115,10 +115,10 @@ namespace CSharpServer {
             }            
         }
 
-        private static void removeTheEarliestLogFileIfGreaterThan100MB(long MaxSizeInMB)
+        private static void removeTheEarliestLogFileIfTotalReaches(long MaxSizeInMB)
         {
             long totalSize = 0;
-            List<string> logFiles = getAllOCRLogFiles();
+            List<string> logFiles = getAllSmtpMessageLogFiles();
 
             foreach (string fpath in logFiles)
             {
@@ -159,7 +159,7 @@ namespace CSharpServer {
         private static List<int> getIndexList()
         {
             List<int> indexList = new List<int>();
-            List<string> logFiles = getAllOCRLogFiles();
+            List<string> logFiles = getAllSmtpMessageLogFiles();
 
             foreach (string fileName in logFiles)
             {
@@ -172,7 +172,7 @@ namespace CSharpServer {
             return indexList;
         }
 
-        private static List<string> getAllOCRLogFiles()
+        private static List<string> getAllSmtpMessageLogFiles()
         {
             List<string> logFilesNames = new List<string>();
             string currentDirectory = Directory.GetCurrentDirectory();
