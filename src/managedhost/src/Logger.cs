@@ -35,16 +35,16 @@ namespace CSharpServer {
             }
 
             IndexList = getIndexList();
-            renameLogFileIftooBig();
+            renameLogFileIfTooBig();
         }
 
-        private static void renameLogFileIftooBig()
+        private static void renameLogFileIfTooBig()
         {
             lastCheckedTime = DateTime.Now;
                    
             removeTheEarliestLogFileIfTotalReaches(90);//smtp log file
 
-            long Size = getFileZise(logFilePath);
+            long Size = getFileSize(logFilePath);
 
             long sizeInMB = (Size / 1024) / 1024;         
 
@@ -62,11 +62,11 @@ namespace CSharpServer {
             }    
         }
 
-        private static long getFileZise(string directory)
+        private static long getFileSize(string filePath)
         {
             long size = 0;
 
-            FileStream fileStream = File.Open(directory, FileMode.Append);
+            FileStream fileStream = File.Open(filePath, FileMode.Append);
             size = fileStream.Length;
             fileStream.Close();
 
@@ -83,7 +83,7 @@ namespace CSharpServer {
             }
             if (minutes >= 10)
             {
-                renameLogFileIftooBig();
+                renameLogFileIfTooBig();
             }           
 
             int i = (int)logPriorityLevel;
@@ -122,7 +122,7 @@ namespace CSharpServer {
 
             foreach (string fpath in logFiles)
             {
-                totalSize += getFileZise(fpath);
+                totalSize += getFileSize(fpath);
             }
 
             if (((totalSize / 1024) / 1024) >= MaxSizeInMB)
