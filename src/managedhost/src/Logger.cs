@@ -86,8 +86,7 @@ namespace CSharpServer {
                 renameLogFileIfTooBig();
             }           
 
-            int i = (int)logPriorityLevel;
-            if (i >= (int)level)
+            if (logPriorityLevel >= level)
             {
                 StreamWriter writer = null;
                 try
