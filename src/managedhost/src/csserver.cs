@@ -423,7 +423,7 @@ namespace CSharpServer
         public void sendEmail()
         {
             string exStr = string.Empty;
-            if (emailStatus == 1 && !IsValidateMail())
+            if (emailStatus == 1 && !IsValidMail())
             {
                 exStr = "The email does not have all required information";
                 logMessages += Environment.NewLine + exStr;
@@ -471,7 +471,7 @@ namespace CSharpServer
             }
         }
 
-        private bool IsValidateMail()
+        private bool IsValidMail()
         {
             return (logMessages == string.Empty);
         }
@@ -571,14 +571,14 @@ namespace CSharpServer
             valuesSet.Append(Environment.NewLine);
 
             strTittle = "Attachments";
-            strValue = getAttchedFileNames();
+            strValue = getAttachedFileNames();
             valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
             valuesSet.Append(Environment.NewLine);
 
             return valuesSet.ToString();
         }
 
-        private string getAttchedFileNames()
+        private string getAttachedFileNames()
         {
             string names = "";
             foreach (Attachment attachment in this.Attachments)
