@@ -262,7 +262,7 @@ namespace CSharpServer
         {
             TorlerenEmail email = getMailByHandle(handle);
             if (email == null)
-                return -1;
+                return ErrorCodes.Error;
 
             return email.getStatus();
         }
