@@ -180,9 +180,7 @@ namespace CSharpServer {
 
             foreach (string fullName in filePaths)
             {
-                string[] names = fullName.Split(Path.DirectorySeparatorChar);
-
-                string f = names[names.Length - 1];
+                string f = Path.GetFileName(fullName);
 
                 if (f.EndsWith(".log") && f.StartsWith(smtpMessageFile.Split('.')[0]))
                 {
