@@ -504,75 +504,75 @@ namespace CSharpServer
         {
             StringBuilder valuesSet = new StringBuilder();
 
-            string strTittle = "Host";
+            string strTitle = "Host";
             string strValue = host;
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "Port";
+            strTitle = "Port";
             strValue = port.ToString();
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "Use SSL";
+            strTitle = "Use SSL";
             strValue = getUseSSL().ToString();
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "User Name";
+            strTitle = "User Name";
             strValue = userName;
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "Password";
+            strTitle = "Password";
             strValue = "*****";
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "From";
+            strTitle = "From";
             strValue = this.From.Address;
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "To";
+            strTitle = "To";
             strValue = GetAddresses(this.To);
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "CC";
+            strTitle = "CC";
             strValue = GetAddresses(this.CC);
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "Bcc";
+            strTitle = "Bcc";
             strValue = GetAddresses(this.Bcc);
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "Prioirity";
+            strTitle = "Prioirity";
             strValue = this.Priority.ToString();
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "Subject";
+            strTitle = "Subject";
             strValue = this.Subject;
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "Mail Body";
+            strTitle = "Mail Body";
             strValue = base.Body;
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
 
-            strTittle = "Attachments";
+            strTitle = "Attachments";
             strValue = getAttachedFileNames();
-            valuesSet.Append(string.Format("{0}: {1}", strTittle, strValue));
+            valuesSet.Append(string.Format("{0}: {1}", strTitle, strValue));
             valuesSet.Append(Environment.NewLine);
 
             return valuesSet.ToString();
