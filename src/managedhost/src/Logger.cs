@@ -164,8 +164,8 @@ namespace CSharpServer {
             {
                 if (!fileName.Equals(smtpMessageFile))
                 {
-                    int indx = Convert.ToInt32(fileName.Split('.')[0].Split('_')[1]);                    
-                    indexList.Add(indx);
+                    int index = Convert.ToInt32(fileName.Split('.')[0].Split('_')[1]);                    
+                    indexList.Add(index);
                 }
             }
             return indexList;
