@@ -114,12 +114,12 @@ namespace CSharpServer
 
         private TorlerenEmail getMailByHandle(int handle)
         {
-            Dictionary<int, TorlerenEmail>.Enumerator re = Mails.GetEnumerator();            
-            while (re.MoveNext())
+            Dictionary<int, TorlerenEmail>.Enumerator enumerator = Mails.GetEnumerator();            
+            while (enumerator.MoveNext())
             {
-                if (re.Current.Key == handle)
+                if (enumerator.Current.Key == handle)
                 {
-                    return re.Current.Value;
+                    return enumerator.Current.Value;
                 }
             }
             return null;
