@@ -591,8 +591,8 @@ namespace CSharpServer
        
         public int exportEmailAsTextFile(string OutputFile)
         {
-            Logger l = new Logger(OutputFile);
-            l.Append(this.ToString(), Logger.Priority.INFO, Logger.Priority.INFO);
+            Logger logger = new Logger(OutputFile);
+            logger.Append(this.ToString(), Logger.Priority.INFO, Logger.Priority.INFO);
             return ErrorCodes.Success;
         }
 
